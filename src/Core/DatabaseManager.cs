@@ -1,0 +1,39 @@
+using System.Data;
+using MySql.Data.MySqlClient;
+
+namespace ERA.Core
+{
+	/// <summary>
+	/// Thin pass-through to the provider chosen for DB_SQL_ENGINE at construction time; reloading
+	/// config does not change it.
+	/// </summary>
+	class DatabaseManager
+	{
+		private IDatabaseConnection connImpl;
+
+		public DatabaseManager(ConfigManager cm)
+		{
+			this.connImpl = DatabaseConnectionFactory.CreateDatabaseImplementation(cm.DB_SQL_ENGINE, cm.logger);
+		}
+		
+		public IDbConnection GetDatabaseConnection(string connectionString)
+		{
+			return this.connImpl.CreateConnection(connectionString);
+		}
+		
+		public void CloseConnection(IDbConnection connection)
+		{
+			this.connImpl.CloseConnection(connection);
+		}
+
+		public IDataReader ExecuteQuery(IDbConnection connection, string sql)
+		{
+			return this.connImpl.ExecuteQuery(sql, connection);
+		}
+		
+		public void ExecuteNonQueryMethods(IDbConnection connection, string sql)
+		{
+			this.connImpl.ExecuteNonQuery(sql, connection);
+		}
+	}
+}
