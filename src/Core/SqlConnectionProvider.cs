@@ -1,35 +1,44 @@
-using System.Data.SqlClient;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
 
 namespace ERA.Core
 {
 	/// <summary>
-	/// DB_SQL_ENGINE = SQLSERVER, through System.Data.SqlClient; built like MySqlConnectionProvider.
+	/// DB_SQL_ENGINE = SQLSERVER, through System.Data.SqlClient; built like MySqlConnectionProvider
+	/// on the ADO.NET interfaces alone, so the PostgreSQL and Oracle providers only open their own
+	/// connection.
 	/// </summary>
 	class SqlConnectionProvider : IDatabaseConnection
 	{
 		private Logger logger;
+		private string name;
 
 		public SqlConnectionProvider(Logger logger)
 		{
 			this.logger = logger;
+			this.name = GetType().Name;
+		}
+
+		protected virtual IDbConnection NewConnection(string connectionString)
+		{
+			return new SqlConnection(connectionString);
 		}
 
 		IDbConnection IDatabaseConnection.CreateConnection(string connectionString)
 		{
 			try
 			{
-				SqlConnection connection = new SqlConnection(connectionString);
+				IDbConnection connection = NewConnection(connectionString);
 				connection.Open();
-				logger.log("DEBUG", "SqlConnectionProvider Connection to SQL Server open");
+				logger.log("DEBUG", name + " Connection open");
 
 				return connection;
 			}
 			catch (Exception e)
 			{
-				logger.log("ERROR", "SqlConnectionProvider-Exception  Can not open connection:" + e.ToString());
+				logger.log("ERROR", name + "-Exception  Can not open connection:" + e.ToString());
 				throw new Exception();
 			}
 		}
@@ -39,94 +48,85 @@ namespace ERA.Core
 			try
 			{
 				connection.Close();
-				logger.log("DEBUG", "SqlConnectionProvider to SQL Server close");
+				logger.log("DEBUG", name + " Connection close");
 			}
 			catch (Exception e)
 			{
-				logger.log("ERROR", "SqlConnectionProvider-Exception  Can not close connection:" + e.ToString());
+				logger.log("ERROR", name + "-Exception  Can not close connection:" + e.ToString());
 				throw new Exception();
 			}
 		}
 
 		void IDatabaseConnection.ExecuteNonQuery(string query, IDbConnection connection)
 		{
-			SqlCommand command = new SqlCommand(query, connection as SqlConnection);
-
-			try
-			{
-				command.ExecuteNonQuery();
-				command.Dispose();
-				logger.log("DEBUG", "SqlConnectionProvider Database update successful");
-			}
-			catch (Exception e)
-			{
-				logger.log("ERROR", "SqlConnectionProvider-Exception  Can not update the database :" + e.ToString());
-				logger.log("ERROR", "Query is:" + query);
-
-				throw new Exception();
-			}
-		}
-
-		IDataReader IDatabaseConnection.ExecuteQuery(string query, IDbConnection connection)
-		{
-			SqlCommand command = new SqlCommand(query, connection as SqlConnection);
-			command.CommandTimeout = 60;
-
-			try
-			{
-				SqlDataReader reader = command.ExecuteReader();
-				logger.log("DEBUG", "SqlConnectionProvider Query database successful");
-
-				return reader;
-			}
-			catch (Exception e)
-			{
-				logger.log("ERROR", "SqlConnectionProvider-Exception Can not execute the query :" + e.ToString());
-				logger.log("ERROR", "Query is:" + query);
-
-				throw new Exception();
-			}
+			ExecuteNonQuery(query, null, connection);
 		}
 
 		void IDatabaseConnection.ExecuteNonQueryWithParams(string query, Dictionary<string, object> parameters, IDbConnection connection)
 		{
-			try
-			{
-				SqlCommand command = new SqlCommand(query, connection as SqlConnection);
-				foreach (var param in parameters)
-				{
-					command.Parameters.AddWithValue(param.Key, param.Value ?? DBNull.Value);
-				}
-				command.ExecuteNonQuery();
-				command.Dispose();
-			}
-			catch (Exception e)
-			{
-				logger.log("ERROR", "SqlConnectionProvider-Exception  Can not ExecuteNonQueryWithParams in the database :" + e.ToString());
-				logger.log("ERROR", "Query is:" + query);
-				throw new Exception();
-			}
+			ExecuteNonQuery(query, parameters, connection);
+		}
+
+		IDataReader IDatabaseConnection.ExecuteQuery(string query, IDbConnection connection)
+		{
+			return ExecuteQuery(query, null, connection);
 		}
 
 		IDataReader IDatabaseConnection.ExecuteQueryWithParams(string query, Dictionary<string, object> parameters, IDbConnection connection)
 		{
+			return ExecuteQuery(query, parameters, connection);
+		}
+
+		private IDbCommand NewCommand(string query, Dictionary<string, object> parameters, IDbConnection connection)
+		{
+			IDbCommand command = connection.CreateCommand();
+			command.CommandText = query;
+			command.CommandTimeout = 60;
+
+			foreach (var param in parameters ?? new Dictionary<string, object>())
+			{
+				IDbDataParameter p = command.CreateParameter();
+				p.ParameterName = param.Key;
+				p.Value = param.Value ?? DBNull.Value;
+				command.Parameters.Add(p);
+			}
+
+			return command;
+		}
+
+		private void ExecuteNonQuery(string query, Dictionary<string, object> parameters, IDbConnection connection)
+		{
 			try
 			{
-				SqlCommand command = new SqlCommand(query, connection as SqlConnection);
-				command.CommandTimeout = 60;
-				foreach (var param in parameters)
+				using (IDbCommand command = NewCommand(query, parameters, connection))
 				{
-					command.Parameters.AddWithValue(param.Key, param.Value ?? DBNull.Value);
+					command.ExecuteNonQuery();
 				}
-				IDataReader reader = command.ExecuteReader();
-				logger.log("DEBUG", "SqlConnectionProvider Query with parameters successful");
+				logger.log("DEBUG", name + " Database update successful");
+			}
+			catch (Exception e)
+			{
+				logger.log("ERROR", name + "-Exception  Can not update the database :" + e.ToString());
+				logger.log("ERROR", "Query is:" + query);
+
+				throw new Exception();
+			}
+		}
+
+		private IDataReader ExecuteQuery(string query, Dictionary<string, object> parameters, IDbConnection connection)
+		{
+			try
+			{
+				IDataReader reader = NewCommand(query, parameters, connection).ExecuteReader();
+				logger.log("DEBUG", name + " Query database successful");
 
 				return reader;
 			}
 			catch (Exception e)
 			{
-				logger.log("ERROR", "SqlConnectionProvider-Exception Can not execute the parameterized query: " + e.ToString());
-				logger.log("ERROR", "Query is: " + query);
+				logger.log("ERROR", name + "-Exception Can not execute the query :" + e.ToString());
+				logger.log("ERROR", "Query is:" + query);
+
 				throw new Exception();
 			}
 		}
