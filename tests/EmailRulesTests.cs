@@ -19,7 +19,7 @@ namespace ERA.Tests
 		{
 			return "DELETE FROM t_object; DELETE FROM t_objectproperties; DROP TABLE IF EXISTS era_customers;"
 				+ "CREATE TABLE era_customers (id INT, name VARCHAR(50), email VARCHAR(100), cc VARCHAR(100), sent VARCHAR(10));"
-				+ "INSERT INTO era_customers VALUES (1, 'Ann', 'ann@example.com', 'cc1@example.com', 'no'), (2, 'Bob', 'bob@example.com', 'cc2@example.com', 'no');"
+				+ "INSERT INTO era_customers VALUES (1, 'Ann', 'ann@example.com', 'cc1@example.com', 'no'), (2, 'O''Neil', 'o''neil@example.com', 'cc2@example.com', 'no');"
 				+ string.Join("", rules);
 		}
 
@@ -27,8 +27,8 @@ namespace ERA.Tests
 		{
 			return $"INSERT INTO t_object VALUES ({id}, 'Class', '{name}', 'Email Rule', '{{rule-{id}}}');"
 				+ $"INSERT INTO t_objectproperties VALUES ({id}, 'Is active', 'True', NULL), ({id}, 'Last execution at', '{lastExecution}', NULL), ({id}, 'Frequency check in minutes', '60', NULL),"
-				+ (withQuery ? $"({id}, 'SQL query', NULL, 'SELECT id, name, email, cc FROM era_customers ORDER BY id')," : "")
-				+ $"({id}, 'SQL update', NULL, 'UPDATE era_customers SET sent = ''yes'' WHERE id = #id#'),"
+				+ (withQuery ? $"({id}, 'SQL query', NULL, 'SELECT id, 0.5 AS share, name, email, cc FROM era_customers ORDER BY id')," : "")
+				+ $"({id}, 'SQL update', NULL, 'UPDATE era_customers SET sent = ''yes'' WHERE id = #id# AND name = ''#name#'''),"
 				+ $"({id}, 'Email subject', 'Hello #name#', NULL), ({id}, 'Email HTML body', NULL, '<p>#name#, you are number #id#</p>'),"
 				+ $"({id}, 'Default TO', 'team@example.com', NULL), ({id}, 'Column containing TO', 'email', NULL),"
 				+ $"({id}, 'Default CC', 'boss@example.com', NULL), ({id}, 'Column containing CC', 'cc', NULL), ({id}, 'Default BCC', 'audit@example.com', NULL);";
@@ -52,7 +52,7 @@ namespace ERA.Tests
 
 				s.era.MainEmailRulesAutomation(s.dbm);
 
-				string[] names = { "Ann", "Bob" };
+				string[] names = { "Ann", "O'Neil" };
 				for (int i = 0; i < 2; i++)
 				{
 					var email = JsonConvert.DeserializeObject<EmailMessage>(s.Receive(s.cm.MQ_MESSAGING_QUEUE_NAME));
@@ -73,15 +73,19 @@ namespace ERA.Tests
 		[Fact]
 		public void ARuleWithoutQueryOrNotYetDueSendsNothing()
 		{
-			using (var s = new Service())
+			// Unpooled, so a connection the run leaves open stays on the server's process list.
+			using (var s = new Service("MYSQL", MySql + ";Pooling=false"))
 			{
 				string now = DateTime.Now.ToString(s.cm.DEFAULT_TIMESTAMP_FORMAT);
 				s.Execute(Repository(Rule(2, "No query", LongAgo, false), Rule(3, "Not due", now)));
+				string connections = "SELECT CAST(COUNT(*) AS CHAR) FROM information_schema.PROCESSLIST WHERE USER = 'era'";
+				string connectionsBefore = s.Scalar(connections);
 				int mark = Service.Log().Length;
 				s.cm.LICENSED = true;
 
 				s.era.MainEmailRulesAutomation(s.dbm);
 
+				Assert.Equal(connectionsBefore, s.Scalar(connections));
 				Assert.Null(s.Receive(s.cm.MQ_MESSAGING_QUEUE_NAME, 5));
 				string log = Service.Log().Substring(mark);
 				Assert.Contains("Parameter 'SQL query' can not be empty for EmailConfig element: No query", log);

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Data;
 using MySql.Data.MySqlClient;
 
@@ -34,6 +35,11 @@ namespace ERA.Core
 		public void ExecuteNonQueryMethods(IDbConnection connection, string sql)
 		{
 			this.connImpl.ExecuteNonQuery(sql, connection);
+		}
+
+		public void ExecuteNonQueryWithParams(IDbConnection connection, string sql, Dictionary<string, object> parameters)
+		{
+			this.connImpl.ExecuteNonQueryWithParams(sql, parameters, connection);
 		}
 	}
 }

@@ -174,270 +174,282 @@ namespace ERA.Core
         {
             cm.logger.log("INFO", String.Format("Processing mailer: {0} - guid: {1} - objectId{2}", mailerName, guid, objectId));
             IDbConnection connection = dbm.GetDatabaseConnection(cm.DB_CONNECTION_STRING);
-
-            // definitions
-            string customBCCColumnName = null;
-            string customCCColumnName = null;
-            string customTOColumnName = null;
-            string diagrmasToAttachColumn = null;
-            string customFromEmail = null;
-            string customFromName = null;
-            string defaultBCC = null;
-            string defaultCC = null;
-            string defaultTO = null;
-            string subject = null;
-            string body = null;
-            string sqlQuery = null;
-            string sqlUpdate = null;
-            string[] attachDiagrams = null;
-
-            //get all elements
-            string queryEmailDetails = "SELECT Property,Value,Notes FROM t_objectproperties WHERE Object_ID = " + objectId.ToString();
-
-            EmailMessage emailMessage = new EmailMessage();
-
-            cm.logger.log("DEBUG", "query: '" + queryEmailDetails + "'");
-            IDataReader r = dbm.ExecuteQuery(connection, queryEmailDetails);
-
-            if (r != null)
+            try
             {
-                while (r.Read())
+
+                // definitions
+                string customBCCColumnName = null;
+                string customCCColumnName = null;
+                string customTOColumnName = null;
+                string diagrmasToAttachColumn = null;
+                string customFromEmail = null;
+                string customFromName = null;
+                string defaultBCC = null;
+                string defaultCC = null;
+                string defaultTO = null;
+                string subject = null;
+                string body = null;
+                string sqlQuery = null;
+                string sqlUpdate = null;
+                string[] attachDiagrams = null;
+
+                //get all elements
+                string queryEmailDetails = "SELECT Property,Value,Notes FROM t_objectproperties WHERE Object_ID = " + objectId.ToString();
+
+                EmailMessage emailMessage = new EmailMessage();
+
+                cm.logger.log("DEBUG", "query: '" + queryEmailDetails + "'");
+                IDataReader r = dbm.ExecuteQuery(connection, queryEmailDetails);
+
+                if (r != null)
                 {
-
-                    string name = (r.IsDBNull(0)) ? "" : r.GetString(0);
-                    string value = (r.IsDBNull(1)) ? "" : r.GetString(1);
-                    string notes = (r.IsDBNull(2)) ? "" : r.GetString(2);
-
-                    cm.logger.log("DEBUG", "name: " + name + " - value: " + value + " - notes: " + notes);
-                    if (!value.Equals("") && name != null)
+                    while (r.Read())
                     {
-                        switch (name)
+
+                        string name = (r.IsDBNull(0)) ? "" : r.GetString(0);
+                        string value = (r.IsDBNull(1)) ? "" : r.GetString(1);
+                        string notes = (r.IsDBNull(2)) ? "" : r.GetString(2);
+
+                        cm.logger.log("DEBUG", "name: " + name + " - value: " + value + " - notes: " + notes);
+                        if (!value.Equals("") && name != null)
                         {
-                            case "Column containing BCC":
-                                customBCCColumnName = value;
-                                break;
-                            case "Column containing CC":
-                                customCCColumnName = value;
-                                break;
-                            case "Column containing TO":
-                                customTOColumnName = value;
-                                break;
-                            case "Columns containing diagrams to attach":
-                                diagrmasToAttachColumn = value;
-                                break;
-                            case "Custom from email":
-                                customFromEmail = value;
-                                break;
-                            case "Custom from name":
-                                customFromName = value;
-                                break;
-                            case "Default BCC":
-                                defaultBCC = value;
-                                break;
-                            case "Default CC":
-                                defaultCC = value;
-                                break;
-                            case "Default TO":
-                                defaultTO = value;
-                                break;
-                            case "Email subject":
-                                subject = value;
-                                break;
-                        }
-                    }
-                    if (!notes.Equals(""))
-                    {
-                        switch (name)
-                        {
-                            case "Email HTML body":
-                                body = notes;
-                                break;
-                            case "SQL query":
-                                sqlQuery = notes;
-                                break;
-                            case "SQL update":
-                                sqlUpdate = notes;
-                                break;
-                        }
-                    }
-                }
-                if (diagrmasToAttachColumn != null)
-                {
-                    attachDiagrams = diagrmasToAttachColumn.Split(',');
-                    for (int i = 0; i < attachDiagrams.Length; i++)
-                    {
-                        attachDiagrams[i] = attachDiagrams[i].Trim();
-                    }
-                }
-            }
-            r.Close();
-
-            //continue
-            if (sqlQuery != null)
-            {
-                cm.logger.log("DEBUG", "sqlQuery: '" + sqlQuery + "'");
-                if (body != null && subject != null)
-                {
-                    if (defaultTO != null || customTOColumnName != null)
-                    {
-                        r = dbm.ExecuteQuery(connection, sqlQuery);
-
-                        if (r != null)
-                        {
-                            DataTable schema = r.GetSchemaTable();
-                            //List of column names
-                            List<String> schemaNames = new List<String>();
-                            foreach (DataRow column in schema.Rows)
+                            switch (name)
                             {
-                                schemaNames.Add((String)column["ColumnName"]);
+                                case "Column containing BCC":
+                                    customBCCColumnName = value;
+                                    break;
+                                case "Column containing CC":
+                                    customCCColumnName = value;
+                                    break;
+                                case "Column containing TO":
+                                    customTOColumnName = value;
+                                    break;
+                                case "Columns containing diagrams to attach":
+                                    diagrmasToAttachColumn = value;
+                                    break;
+                                case "Custom from email":
+                                    customFromEmail = value;
+                                    break;
+                                case "Custom from name":
+                                    customFromName = value;
+                                    break;
+                                case "Default BCC":
+                                    defaultBCC = value;
+                                    break;
+                                case "Default CC":
+                                    defaultCC = value;
+                                    break;
+                                case "Default TO":
+                                    defaultTO = value;
+                                    break;
+                                case "Email subject":
+                                    subject = value;
+                                    break;
                             }
-
-                            while (r.Read())
+                        }
+                        if (!notes.Equals(""))
+                        {
+                            switch (name)
                             {
-                                //replace parameters, loop the columns, and replace in every cell
-                                string currentSchemaName;
-                                String tmpValue;
+                                case "Email HTML body":
+                                    body = notes;
+                                    break;
+                                case "SQL query":
+                                    sqlQuery = notes;
+                                    break;
+                                case "SQL update":
+                                    sqlUpdate = notes;
+                                    break;
+                            }
+                        }
+                    }
+                    if (diagrmasToAttachColumn != null)
+                    {
+                        attachDiagrams = diagrmasToAttachColumn.Split(',');
+                        for (int i = 0; i < attachDiagrams.Length; i++)
+                        {
+                            attachDiagrams[i] = attachDiagrams[i].Trim();
+                        }
+                    }
+                }
+                r.Close();
 
-                                string tmpSendTo = null;
-                                string tmpSendCc = null;
-                                string tmpSendBcc = null;
+                //continue
+                if (sqlQuery != null)
+                {
+                    cm.logger.log("DEBUG", "sqlQuery: '" + sqlQuery + "'");
+                    if (body != null && subject != null)
+                    {
+                        if (defaultTO != null || customTOColumnName != null)
+                        {
+                            r = dbm.ExecuteQuery(connection, sqlQuery);
 
-                                String tmpSubject = subject;
-                                String tmpBody = body;
-                                String tmpSQLUpdate = sqlUpdate;
-                                List<string> diagramsToAttach = new List<string>();
-
-                                List<string> toList = new List<string>();
-                                List<string> ccList = new List<string>();
-                                List<string> bccList = new List<string>();
-
-                                //add default to list, cc and bcc if applicable
-                                if (defaultTO != null) { toList.Add(defaultTO); }
-                                if (defaultCC != null) { ccList.Add(defaultCC); }
-                                if (defaultBCC != null) { bccList.Add(defaultBCC); }
-
-                                for (int i = 0; i < schemaNames.Count; i++)
+                            if (r != null)
+                            {
+                                DataTable schema = r.GetSchemaTable();
+                                //List of column names
+                                List<String> schemaNames = new List<String>();
+                                foreach (DataRow column in schema.Rows)
                                 {
-                                    currentSchemaName = schemaNames[i];
+                                    schemaNames.Add((String)column["ColumnName"]);
+                                }
 
-                                    Type fieldDataType = r.GetFieldType(i);
+                                while (r.Read())
+                                {
+                                    //replace parameters, loop the columns, and replace in every cell
+                                    string currentSchemaName;
+                                    String tmpValue;
 
-                                    switch (Type.GetTypeCode(fieldDataType))
-                                    {
-                                        case TypeCode.DateTime: //DATE
-                                            tmpValue = (r.IsDBNull(i)) ? "" : r.GetDateTime(i).ToString(); //guardar vacio si es null
-                                            break;
-                                        case TypeCode.String: //VARCHAR, TEXT
-                                            tmpValue = (r.IsDBNull(i)) ? "" : r.GetString(i);//guardar vacio si es null
-                                            break;
-                                        case TypeCode.Int64: //BIGINT
-                                            tmpValue = (r.IsDBNull(i)) ? "0" : r.GetInt64(i).ToString(); //guardar 0 si es null
-                                            break;
-                                        case TypeCode.Int32: //NUMBER
-                                            tmpValue = (r.IsDBNull(i)) ? "0" : r.GetInt32(i).ToString(); //guardar 0 si es null
-                                            break;
-                                        default: tmpValue = null; break;
-                                    }
+                                    string tmpSendTo = null;
+                                    string tmpSendCc = null;
+                                    string tmpSendBcc = null;
 
-                                    tmpSubject = ReplaceParameter(tmpSubject, currentSchemaName, tmpValue);
-                                    tmpBody = ReplaceParameter(tmpBody, currentSchemaName, tmpValue);
+                                    String tmpSubject = subject;
+                                    String tmpBody = body;
+                                    String tmpSQLUpdate = sqlUpdate;
+                                    Dictionary<string, object> updateParameters = new Dictionary<string, object>();
+                                    List<string> diagramsToAttach = new List<string>();
 
-                                    if (sqlUpdate != null)
-                                    {
-                                        tmpSQLUpdate = ReplaceParameter(tmpSQLUpdate, currentSchemaName, tmpValue);
-                                    }
+                                    List<string> toList = new List<string>();
+                                    List<string> ccList = new List<string>();
+                                    List<string> bccList = new List<string>();
 
-                                    //get to, cc and bcc
-                                    if (currentSchemaName.Equals(customTOColumnName))
+                                    //add default to list, cc and bcc if applicable
+                                    if (defaultTO != null) { toList.Add(defaultTO); }
+                                    if (defaultCC != null) { ccList.Add(defaultCC); }
+                                    if (defaultBCC != null) { bccList.Add(defaultBCC); }
+
+                                    for (int i = 0; i < schemaNames.Count; i++)
                                     {
-                                        tmpSendTo = tmpValue;
-                                    }
-                                    else if (currentSchemaName.Equals(customCCColumnName))
-                                    {
-                                        tmpSendCc = tmpValue;
-                                    }
-                                    else if (currentSchemaName.Equals(customBCCColumnName))
-                                    {
-                                        tmpSendBcc = tmpValue;
-                                    }
-                                    //diagrams to attach
-                                    if (diagrmasToAttachColumn != null)
-                                    {
-                                        for (int j = 0; j < attachDiagrams.Length; j++)
+                                        currentSchemaName = schemaNames[i];
+
+                                        Type fieldDataType = r.GetFieldType(i);
+
+                                        switch (Type.GetTypeCode(fieldDataType))
                                         {
-                                            if (currentSchemaName.Equals(attachDiagrams[j]))
+                                            case TypeCode.DateTime: //DATE
+                                                tmpValue = (r.IsDBNull(i)) ? "" : r.GetDateTime(i).ToString(); //guardar vacio si es null
+                                                break;
+                                            case TypeCode.String: //VARCHAR, TEXT
+                                                tmpValue = (r.IsDBNull(i)) ? "" : r.GetString(i);//guardar vacio si es null
+                                                break;
+                                            case TypeCode.Int64: //BIGINT
+                                                tmpValue = (r.IsDBNull(i)) ? "0" : r.GetInt64(i).ToString(); //guardar 0 si es null
+                                                break;
+                                            case TypeCode.Int32: //NUMBER
+                                                tmpValue = (r.IsDBNull(i)) ? "0" : r.GetInt32(i).ToString(); //guardar 0 si es null
+                                                break;
+                                            default: tmpValue = (r.IsDBNull(i)) ? "" : r.GetValue(i).ToString(); break; //DECIMAL, DOUBLE, BOOLEAN...; guardar vacio si es null
+                                        }
+
+                                        tmpSubject = ReplaceParameter(tmpSubject, currentSchemaName, tmpValue);
+                                        tmpBody = ReplaceParameter(tmpBody, currentSchemaName, tmpValue);
+
+                                        //the row's value reaches the update as a parameter, '#Column#' as well as #Column#
+                                        if (sqlUpdate != null && tmpSQLUpdate.Contains("#" + currentSchemaName + "#"))
+                                        {
+                                            string updateParameterName = (cm.DB_SQL_ENGINE == "ORACLE" ? ":p" : "@p") + i;
+                                            tmpSQLUpdate = ReplaceParameter(tmpSQLUpdate.Replace("'#" + currentSchemaName + "#'", updateParameterName), currentSchemaName, updateParameterName);
+                                            updateParameters.Add(updateParameterName, r.GetValue(i));
+                                        }
+
+                                        //get to, cc and bcc
+                                        if (currentSchemaName.Equals(customTOColumnName))
+                                        {
+                                            tmpSendTo = tmpValue;
+                                        }
+                                        else if (currentSchemaName.Equals(customCCColumnName))
+                                        {
+                                            tmpSendCc = tmpValue;
+                                        }
+                                        else if (currentSchemaName.Equals(customBCCColumnName))
+                                        {
+                                            tmpSendBcc = tmpValue;
+                                        }
+                                        //diagrams to attach
+                                        if (diagrmasToAttachColumn != null)
+                                        {
+                                            for (int j = 0; j < attachDiagrams.Length; j++)
                                             {
-                                                diagramsToAttach.Add(tmpValue);
+                                                if (currentSchemaName.Equals(attachDiagrams[j]))
+                                                {
+                                                    diagramsToAttach.Add(tmpValue);
+                                                }
                                             }
                                         }
                                     }
-                                }
 
-                                //add custom to list, cc and bcc if applicable
-                                if (tmpSendTo != null) { toList.Add(tmpSendTo); }
-                                if (tmpSendCc != null) { ccList.Add(tmpSendCc); }
-                                if (tmpSendBcc != null) { bccList.Add(tmpSendBcc); }
-                                //send email RABBIT
+                                    //add custom to list, cc and bcc if applicable
+                                    if (tmpSendTo != null) { toList.Add(tmpSendTo); }
+                                    if (tmpSendCc != null) { ccList.Add(tmpSendCc); }
+                                    if (tmpSendBcc != null) { bccList.Add(tmpSendBcc); }
+                                    //send email RABBIT
 
-                                //Create message object
-                                try
-                                {
-                                    emailMessage.FromEmail = customFromEmail;
-                                    emailMessage.FromName = customFromName;
-                                    emailMessage.ToList = toList;
-                                    emailMessage.CcList = ccList;
-                                    emailMessage.BccList = bccList;
-                                    emailMessage.Subject = tmpSubject;
-                                    emailMessage.HtmlMsg = tmpBody;
-                                    emailMessage.GuidDiagrams = diagramsToAttach;
-
-                                    SendEmailToRabbit(emailMessage);
-                                }
-                                catch (FormatException e)
-                                {
-                                    cm.logger.log("ERROR", "Format exception: customFromEmail=" + customFromEmail + "; customFromName=" + customFromName + "; toList=" + toList.ToString() + "; ccList=" + ccList.ToString() + "; bccList=" + bccList.ToString());
-                                    cm.logger.log("ERROR", e.Message);
-                                }
-
-                                //Execute SQL Update Query                            
-                                if (sqlUpdate != null)
-                                {
+                                    //Create message object
                                     try
                                     {
-                                        IDbConnection connection_update = dbm.GetDatabaseConnection(cm.DB_CONNECTION_STRING);
-                                        dbm.ExecuteNonQueryMethods(connection_update, tmpSQLUpdate); //we don't want to worry update result
-                                        connection_update.Close();
+                                        emailMessage.FromEmail = customFromEmail;
+                                        emailMessage.FromName = customFromName;
+                                        emailMessage.ToList = toList;
+                                        emailMessage.CcList = ccList;
+                                        emailMessage.BccList = bccList;
+                                        emailMessage.Subject = tmpSubject;
+                                        emailMessage.HtmlMsg = tmpBody;
+                                        emailMessage.GuidDiagrams = diagramsToAttach;
+
+                                        SendEmailToRabbit(emailMessage);
                                     }
-                                    catch (Exception e)
+                                    catch (FormatException e)
                                     {
-                                        cm.logger.log("ERROR", "Executing SQL Update. Ignored and continued: " + tmpSQLUpdate + ": " + e.Message);
+                                        cm.logger.log("ERROR", "Format exception: customFromEmail=" + customFromEmail + "; customFromName=" + customFromName + "; toList=" + String.Join(",", toList) + "; ccList=" + String.Join(",", ccList) + "; bccList=" + String.Join(",", bccList));
+                                        cm.logger.log("ERROR", e.Message);
                                     }
+
+                                    //Execute SQL Update Query                            
+                                    if (sqlUpdate != null)
+                                    {
+                                        try
+                                        {
+                                            using (IDbConnection connection_update = dbm.GetDatabaseConnection(cm.DB_CONNECTION_STRING))
+                                            {
+                                                dbm.ExecuteNonQueryWithParams(connection_update, tmpSQLUpdate, updateParameters); //we don't want to worry update result
+                                            }
+                                        }
+                                        catch (Exception e)
+                                        {
+                                            cm.logger.log("ERROR", "Executing SQL Update. Ignored and continued: " + tmpSQLUpdate + ": " + e.Message);
+                                        }
+                                    }
+
+
                                 }
-
-
                             }
+                            //update Last execution for CHECKED elements
+                            UpdateMailerNextExecution(objectId, dbm);
+                            UpdateMailerNextExecution(objectId, dbm);
+                            r.Close();
                         }
-                        //update Last execution for CHECKED elements
-                        UpdateMailerNextExecution(objectId, dbm);
-                        UpdateMailerNextExecution(objectId, dbm);
-                        r.Close();
+                        else
+                        {
+                            //Default TO and Column containing TO are empty for Message -> different error 
+                            cm.logger.log("ERROR", "ProcessMailerElements: Please fill 'Default TO' or 'Column containing TO' attributes in Message module to send the email for:'" + mailerName + "' Email Rule object");
+
+                        }
                     }
                     else
                     {
-                        //Default TO and Column containing TO are empty for Message -> different error 
-                        cm.logger.log("ERROR", "ProcessMailerElements: Please fill 'Default TO' or 'Column containing TO' attributes in Message module to send the email for:'" + mailerName + "' Email Rule object");
-
+                        cm.logger.log("ERROR", "ProcessMailerElements: Please fill all attributes in Message module to send the email for:'" + mailerName + "' Email Rule object");
                     }
                 }
                 else
                 {
-                    cm.logger.log("ERROR", "ProcessMailerElements: Please fill all attributes in Message module to send the email for:'" + mailerName + "' Email Rule object");
+                    //Parameter SQL query can not be empty for Module EmailSending
+                    cm.logger.log("ERROR", "Parameter 'SQL query' can not be empty for EmailConfig element: " + mailerName);
                 }
             }
-            else
+            finally
             {
-                //Parameter SQL query can not be empty for Module EmailSending
-                cm.logger.log("ERROR", "Parameter 'SQL query' can not be empty for EmailConfig element: " + mailerName);
+                dbm.CloseConnection(connection);
             }
         }
         private void UpdateMailerNextExecution(Int32 elementObjectId, DatabaseManager dbm)
