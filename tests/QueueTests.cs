@@ -15,11 +15,20 @@ namespace ERA.Tests
 		{
 			using (var s = new Service())
 			{
+				int mark = Service.Log().Length;
 				s.era.ReaderSyncConfiguration();
 
+				// Without tmp/ the zip fails: that request is logged and not answered.
+				Directory.Delete(Path.Combine(Service.Dir, "tmp"), true);
+				s.Publish(s.cm.MQ_LOGPULLER_MESSAGING_ROUTING_KEY, "{\"MessageType\":2,\"ProductName\":\"ERA\",\"ObjectID\":6,\"Stereotype\":\"Log Puller\"}");
+				Service.LogSince(mark, "Exception-ZipPreparationDB");
+				Directory.CreateDirectory(Path.Combine(Service.Dir, "tmp"));
 				s.Publish(s.cm.MQ_LOGPULLER_MESSAGING_ROUTING_KEY, "{\"MessageType\":2,\"ProductName\":\"ERA\",\"ObjectID\":7,\"Stereotype\":\"Log Puller\"}");
 
 				var answer = JsonConvert.DeserializeObject<LogPullerModel>(s.Receive(s.cm.MQ_LOGPULLER_QUEUE_NAME));
+				string log = Service.Log().Substring(mark);
+				Assert.Contains("Exception-ZipPreparationDB", log);
+				Assert.DoesNotContain("ReaderSyncConfiguration-Exception", log);
 				Assert.Equal(7, answer.ElementObjID);
 				Assert.Equal("ERA", answer.ModuleName);
 				byte[] zip = Enumerable.Range(0, answer.BinContent.Length / 2).Select(i => Convert.ToByte(answer.BinContent.Substring(i * 2, 2), 16)).ToArray();

@@ -30,6 +30,10 @@ namespace ERA.Core
             String destinationPath = cm.INSTALLATION_PATH + "\\tmp" + "\\" + fileName;
 
             var zippedBytes = ZipPreparationDB(sourcePath, destinationPath);
+            if (zippedBytes == null) //the error is logged by ZipPreparationDB and nothing is sent
+            {
+                return;
+            }
             var dataHEx = BitConverter.ToString(zippedBytes).Replace("-", "");
 
             var logPullerModel = new LogPullerModel()
