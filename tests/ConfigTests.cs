@@ -33,7 +33,7 @@ namespace ERA.Tests
 		{
 			string oldFile = Path.GetTempFileName();
 			string newFile = Path.GetTempFileName();
-			File.WriteAllLines(oldFile, new[] { "# old", "MQ_HOSTNAME = saved-host", "LOGGER_LEVEL=DEBUG", "GONE = 1" });
+			File.WriteAllLines(oldFile, new[] { "# old", "  # indented", "   ", "MQ_HOSTNAME = saved-host", "LOGGER_LEVEL=DEBUG", "GONE = 1" });
 			File.WriteAllLines(newFile, new[] { "  # new layout", "MQ_HOSTNAME = localhost", "", "LOGGER_LEVEL = INFO", "MQ_PORT = 5672" });
 
 			ConfigManager.CopyData(oldFile, newFile);

@@ -60,17 +60,19 @@ namespace ERA.Core
 			{
 				String line;
 
-				StreamReader sr = new StreamReader(file);
-				line = sr.ReadLine();
-
-				while (line != null)
+				using (StreamReader sr = new StreamReader(file))
 				{
-					line = line.Trim();
-					ProcessLine(line, select);
 					line = sr.ReadLine();
-				}
 
-				sr.Close();
+					while (line != null)
+					{
+						line = line.Trim();
+						ProcessLine(line, select);
+						line = sr.ReadLine();
+					}
+
+					sr.Close();
+				}
 			}
 			catch (Exception e)
 			{
@@ -207,7 +209,7 @@ namespace ERA.Core
 			var configOld = new Dictionary<string, string>();
 			foreach (string orgLine in linesOld)
 			{
-				if (!orgLine.Equals("") && !orgLine.StartsWith("#"))
+				if (!orgLine.Trim().Equals("") && !orgLine.Trim().StartsWith("#"))
 				{
 					string name = null;
 					string value = null;
