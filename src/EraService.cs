@@ -40,12 +40,17 @@ namespace ERA
 		private void TimerMain(object sender, ElapsedEventArgs a)
 		{
 			cm.logger.log("INFO", "TimerMain:start");
-			// Stopping the timer while the run executes keeps elapsed events from overlapping; if
-			// the call throws, the timer is not restarted.
+			// Stopping the timer while the run executes keeps elapsed events from overlapping; the
+			// finally restarts it even if the call throws.
 			timerMain.Stop();
-
-			era.MainEmailRulesAutomation(dbm);
-			timerMain.Start();
+			try
+			{
+				era.MainEmailRulesAutomation(dbm);
+			}
+			finally
+			{
+				timerMain.Start();
+			}
 		}
 
 		private void TimerManagerElapsed(object sender, ElapsedEventArgs a)
@@ -157,15 +162,13 @@ namespace ERA
 
 		protected override void OnStop()
 		{
-			// The queue connection is closed before the timers stop, so a tick firing in between
-			// can still reach rbMQ.
-			rbMQ.CloseRabbitConnection();
-			// Stop Timer
+			// Stop Timer before the queue connection closes, so no new tick reaches a closed rbMQ.
 			timerMain.Stop();
 			timerLogs.Stop();
 			timerConfigManager.Stop();
 			timerLicensing.Stop();
 			cm.logger.log("DEBUG", "Timers stopped");
+			rbMQ.CloseRabbitConnection();
 			cm.logger.log("INFO", "Service Stopped");
 		}
 

@@ -25,5 +25,25 @@ namespace ERA.Tests
 			Assert.Contains("ERA.key", log);
 			Assert.DoesNotContain("RabbitManager Singleton created", log);
 		}
+
+		[Fact]
+		public void AMainRunThatThrowsRestartsItsTimer()
+		{
+			using (var s = new Service("MYSQL", "Server=localhost;Port=1;Uid=era;Pwd=era"))
+			{
+				var service = new EraService();
+				var timer = new System.Timers.Timer(60000);
+				foreach (var field in new (string, object)[] { ("cm", s.cm), ("dbm", s.dbm), ("era", s.era), ("timerMain", timer) })
+				{
+					typeof(EraService).GetField(field.Item1, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(service, field.Item2);
+				}
+				s.cm.LICENSED = true;
+
+				Assert.NotNull(Record.Exception(() => typeof(EraService).GetMethod("TimerMain", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { null, null })));
+
+				Assert.True(timer.Enabled);
+				timer.Stop();
+			}
+		}
 	}
 }
