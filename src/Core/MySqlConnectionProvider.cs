@@ -59,6 +59,7 @@ namespace ERA.Core
             }
             catch (Exception e)
             {
+                command.Dispose();
                 logger.log("ERROR", "MySqlConnectionProvider-Exception  Can not update the database :" + e.ToString());
                 logger.log("ERROR", "Query is:" + query);
 
