@@ -96,71 +96,71 @@ namespace ERA.Core
                 IDataReader r;
                 r = dbm.ExecuteQuery(connection, queryEmailElements);
 
-                List<String> EmailMessaheElementsGuid = new List<String> { };
-                List<Int32> EmailMessaheElementsObjectId = new List<Int32> { };
-                List<String> EmailMessaheElementsNames = new List<String> { };
-                List<String> EmailMessaheElementsLastExec = new List<String> { };
-                List<String> EmailMessaheElementsFreqMin = new List<String> { };
+                List<String> EmailMessageElementsGuid = new List<String>();
+                List<Int32> EmailMessageElementsObjectId = new List<Int32>();
+                List<String> EmailMessageElementsNames = new List<String>();
+                List<String> EmailMessageElementsLastExec = new List<String>();
+                List<String> EmailMessageElementsFreqMin = new List<String>();
 
                 if (r != null)
                 {
                     while (r.Read())
                     {
-                        EmailMessaheElementsGuid.Add(r.GetString(0));
-                        EmailMessaheElementsObjectId.Add(r.GetInt32(1));
-                        EmailMessaheElementsNames.Add(r.GetString(2));
+                        EmailMessageElementsGuid.Add(r.GetString(0));
+                        EmailMessageElementsObjectId.Add(r.GetInt32(1));
+                        EmailMessageElementsNames.Add(r.GetString(2));
                         if (!r.IsDBNull(3))
                         {
-                            EmailMessaheElementsLastExec.Add(r.GetString(3));
+                            EmailMessageElementsLastExec.Add(r.GetString(3));
                         }
                         else
                         {
-                            EmailMessaheElementsLastExec.Add("");
+                            EmailMessageElementsLastExec.Add("");
                         }
                         if (!r.IsDBNull(4))
                         {
-                            EmailMessaheElementsFreqMin.Add(r.GetString(4));
+                            EmailMessageElementsFreqMin.Add(r.GetString(4));
                         }
                         else
                         {
-                            EmailMessaheElementsFreqMin.Add("");
+                            EmailMessageElementsFreqMin.Add("");
                         }
                     }
                 }
                 r.Close();
-                cm.logger.log("INFO", "There are: " + EmailMessaheElementsGuid.Count + " active Email Rules elements ");
-                for (int i = 0; i < EmailMessaheElementsGuid.Count; i++)
+                cm.logger.log("INFO", "There are: " + EmailMessageElementsGuid.Count + " active Email Rules elements ");
+                for (int i = 0; i < EmailMessageElementsGuid.Count; i++)
                 {
                     DateTime lastExec;
-                    if (EmailMessaheElementsLastExec[i] == "")
+                    if (EmailMessageElementsLastExec[i] == "")
                     {
                         lastExec = DateTime.Now; //init with today's date for default
                     }
                     else
                     {
-                        lastExec = DateTime.ParseExact(EmailMessaheElementsLastExec[i], cm.DEFAULT_TIMESTAMP_FORMAT, CultureInfo.InvariantCulture);
+                        lastExec = DateTime.ParseExact(EmailMessageElementsLastExec[i], cm.DEFAULT_TIMESTAMP_FORMAT, CultureInfo.InvariantCulture);
                     }
                     DateTime currentDate = DateTime.Now;
                     //comparison to add last execution + frequency and checking it's lower than now
-                    if (EmailMessaheElementsLastExec[i] != null && EmailMessaheElementsLastExec[i] != "")
+                    if (EmailMessageElementsLastExec[i] != null && EmailMessageElementsLastExec[i] != "")
                     {
-                        if (EmailMessaheElementsFreqMin[i] != "")
+                        if (EmailMessageElementsFreqMin[i] != "")
                         {
-                            lastExec = lastExec.AddMinutes(Convert.ToDouble(EmailMessaheElementsFreqMin[i]));
+                            lastExec = lastExec.AddMinutes(Convert.ToDouble(EmailMessageElementsFreqMin[i]));
                         }
                         else
                         {
-                            cm.logger.log("ERROR", "Please fill 'Frequency check in minutes' for email rules element: " + EmailMessaheElementsNames[i]);
+                            cm.logger.log("ERROR", "Please fill 'Frequency check in minutes' for email rules element: " + EmailMessageElementsNames[i]);
                         }
                     }
 
                     if (lastExec <= currentDate) //there are some elements that's time to check
                     {
-                        ProcessSingleMailer(EmailMessaheElementsGuid[i], EmailMessaheElementsNames[i], EmailMessaheElementsObjectId[i], dbm);
+                        ProcessSingleMailer(EmailMessageElementsGuid[i], EmailMessageElementsNames[i], EmailMessageElementsObjectId[i], dbm);
                     }
                     else
                     {
-                        cm.logger.log("ERROR", "'Last execution' in element:" + EmailMessaheElementsNames[i] + " is greater than the current date please correct the value to sync element");
+                        cm.logger.log("ERROR", "'Last execution' in element:" + EmailMessageElementsNames[i] + " is greater than the current date please correct the value to sync element");
                     }
                 }
             }
@@ -181,7 +181,7 @@ namespace ERA.Core
                 string customBCCColumnName = null;
                 string customCCColumnName = null;
                 string customTOColumnName = null;
-                string diagrmasToAttachColumn = null;
+                string diagramsToAttachColumn = null;
                 string customFromEmail = null;
                 string customFromName = null;
                 string defaultBCC = null;
@@ -225,7 +225,7 @@ namespace ERA.Core
                                     customTOColumnName = value;
                                     break;
                                 case "Columns containing diagrams to attach":
-                                    diagrmasToAttachColumn = value;
+                                    diagramsToAttachColumn = value;
                                     break;
                                 case "Custom from email":
                                     customFromEmail = value;
@@ -263,9 +263,9 @@ namespace ERA.Core
                             }
                         }
                     }
-                    if (diagrmasToAttachColumn != null)
+                    if (diagramsToAttachColumn != null)
                     {
-                        attachDiagrams = diagrmasToAttachColumn.Split(',');
+                        attachDiagrams = diagramsToAttachColumn.Split(',');
                         for (int i = 0; i < attachDiagrams.Length; i++)
                         {
                             attachDiagrams[i] = attachDiagrams[i].Trim();
@@ -367,7 +367,7 @@ namespace ERA.Core
                                             tmpSendBcc = tmpValue;
                                         }
                                         //diagrams to attach
-                                        if (diagrmasToAttachColumn != null)
+                                        if (diagramsToAttachColumn != null)
                                         {
                                             for (int j = 0; j < attachDiagrams.Length; j++)
                                             {
