@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Common;
-using System.Diagnostics.Eventing.Reader;
 using System.Globalization;
 using System.Text;
 using ERA.model;
 using Newtonsoft.Json;
 using RabbitMQ.Client;
-using RabbitMQ.Client.Events;
 
 namespace ERA.Core
 {
@@ -29,9 +26,7 @@ namespace ERA.Core
         {
             if (cm.LICENSED)
             {
-                IDbConnection connection;
-
-                connection = dbm.GetDatabaseConnection(cm.DB_CONNECTION_STRING);
+                IDbConnection connection = dbm.GetDatabaseConnection(cm.DB_CONNECTION_STRING);
                 cm.logger.log("DEBUG", "Database EA configured");
 
                 try
@@ -56,9 +51,6 @@ namespace ERA.Core
                 cm.logger.log("INFO", "ReaderSyncConfiguration - Rabbit Received");
                 byte[] body = msj.Body.ToArray();
                 string message = Encoding.UTF8.GetString(body);
-                DateTime d = DateTime.Now;
-                DateTime d2 = new DateTime(d.Year, d.Month, d.Day, d.Hour, 0, 0);
-                string d2Str = d2.ToString(cm.DEFAULT_TIMESTAMP_FORMAT);
                 try
                 {
                     if (message.Contains("\"MessageType\":1"))
@@ -93,8 +85,7 @@ namespace ERA.Core
 
             try
             {
-                IDataReader r;
-                r = dbm.ExecuteQuery(connection, queryEmailElements);
+                IDataReader r = dbm.ExecuteQuery(connection, queryEmailElements);
 
                 List<String> EmailMessageElementsGuid = new List<String>();
                 List<Int32> EmailMessageElementsObjectId = new List<Int32>();
@@ -425,7 +416,6 @@ namespace ERA.Core
                                 }
                             }
                             //update Last execution for CHECKED elements
-                            UpdateMailerNextExecution(objectId, dbm);
                             UpdateMailerNextExecution(objectId, dbm);
                             r.Close();
                         }
