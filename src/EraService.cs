@@ -127,7 +127,7 @@ namespace ERA
 			lp = new LogPuller(cm, rbMQ);
 			cm.logger.log("INFO", "logPuller Singleton created");
 
-			era = new EmailRulesAutomation(ref cm, ref rbMQ, lp);
+			era = new EmailRulesAutomation(cm, rbMQ, lp);
 			cm.logger.log("INFO", "EmailRulesAutomation Singleton created");
 
 			// 24 hours is 86,400,000 ms, within the range System.Timers.Timer accepts.

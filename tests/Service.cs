@@ -41,7 +41,7 @@ namespace ERA.Tests
 			}
 			rbMQ = new RabbitManager(cm);
 			dbm = new DatabaseManager(cm);
-			era = new EmailRulesAutomation(ref cm, ref rbMQ, new LogPuller(cm, rbMQ));
+			era = new EmailRulesAutomation(cm, rbMQ, new LogPuller(cm, rbMQ));
 
 			connection = new ConnectionFactory { HostName = cm.MQ_HOSTNAME, Port = int.Parse(cm.MQ_PORT), UserName = cm.MQ_USERNAME, Password = cm.MQ_PASSWORD }.CreateConnection();
 			channel = connection.CreateModel();
@@ -102,7 +102,7 @@ namespace ERA.Tests
 		public void Execute(string sql)
 		{
 			var connection = dbm.GetDatabaseConnection(cm.DB_CONNECTION_STRING);
-			dbm.ExecuteNonQueryMethods(connection, sql);
+			dbm.ExecuteNonQuery(connection, sql);
 			dbm.CloseConnection(connection);
 		}
 

@@ -5,24 +5,24 @@ namespace ERA.Core
 	/// </summary>
 	class DatabaseConnectionFactory
 	{
-		public static IDatabaseConnection CreateDatabaseImplementation(string SqlEngine, Logger logger)
+		public static IDatabaseConnection CreateDatabaseImplementation(string sqlEngine, Logger logger)
 		{
-			if (SqlEngine == "SQLSERVER")
+			if (sqlEngine == "SQLSERVER")
 			{
 				return new SqlConnectionProvider(logger);
 			}
 			
-			if (SqlEngine == "MYSQL")
+			if (sqlEngine == "MYSQL")
 			{
 				return new MySqlConnectionProvider(logger);
 			}
 
-			if (SqlEngine == "POSTGRESQL")
+			if (sqlEngine == "POSTGRESQL")
 			{
 				return new PostgreSqlConnectionProvider(logger);
 			}
 
-			if (SqlEngine == "ORACLE")
+			if (sqlEngine == "ORACLE")
 			{
 				return new OracleConnectionProvider(logger);
 			}

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Data;
-using MySql.Data.MySqlClient;
 
 namespace ERA.Core
 {
@@ -32,7 +31,7 @@ namespace ERA.Core
 			return this.connImpl.ExecuteQuery(sql, connection);
 		}
 		
-		public void ExecuteNonQueryMethods(IDbConnection connection, string sql)
+		public void ExecuteNonQuery(IDbConnection connection, string sql)
 		{
 			this.connImpl.ExecuteNonQuery(sql, connection);
 		}

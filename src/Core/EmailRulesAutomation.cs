@@ -15,7 +15,7 @@ namespace ERA.Core
         RabbitManager rbMQ;
         LogPuller lp;
 
-        public EmailRulesAutomation(ref ConfigManager cm, ref RabbitManager rbMQ, LogPuller lp)
+        public EmailRulesAutomation(ConfigManager cm, RabbitManager rbMQ, LogPuller lp)
         {
             this.cm = cm;
             this.rbMQ = rbMQ;
@@ -453,7 +453,7 @@ namespace ERA.Core
                 string queryUpdateNextExecution = "UPDATE t_objectproperties SET Value = '" + today + "' WHERE Object_ID = " + elementObjectId.ToString() + " AND Property = 'Last execution at'";
 
                 cm.logger.log("INFO", "Updating next execution to: " + today);
-                dbm.ExecuteNonQueryMethods(connection, queryUpdateNextExecution);
+                dbm.ExecuteNonQuery(connection, queryUpdateNextExecution);
 
                 dbm.CloseConnection(connection);
             }
