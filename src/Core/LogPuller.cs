@@ -34,13 +34,13 @@ namespace ERA.Core
             {
                 return;
             }
-            var dataHEx = BitConverter.ToString(zippedBytes).Replace("-", "");
+            var dataHex = BitConverter.ToString(zippedBytes).Replace("-", "");
 
             var logPullerModel = new LogPullerModel()
             {
                 ElementObjID = objectId,
                 ModuleName = moduleName,
-                BinContent = dataHEx,
+                BinContent = dataHex,
             };
 
             String message = JsonConvert.SerializeObject(logPullerModel);
@@ -64,9 +64,7 @@ namespace ERA.Core
                 ZipFile.CreateFromDirectory(startPath, zipPath);
                 cm.logger.log("INFO", " New Zip file created in tmp");
 
-                byte[] tmpZipBytes = File.ReadAllBytes(zipPath);
-
-                return tmpZipBytes;
+                return File.ReadAllBytes(zipPath);
             }
             catch (Exception e)
             {
