@@ -193,9 +193,9 @@ namespace ERA.Core
 		// Use it exceptionally redirect exceptions
 		private void DefaultLog(string textToLog)
 		{
-			using (StreamWriter _testData = new StreamWriter(this.defaultLogFile, true))
+			using (StreamWriter writer = new StreamWriter(this.defaultLogFile, true))
 			{
-				_testData.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ") + "[ERROR]: " + textToLog);
+				writer.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ") + "[ERROR]: " + textToLog);
 			}
 		}
 
@@ -228,29 +228,28 @@ namespace ERA.Core
 
 			foreach (string orgLine in linesNew)
 			{
-				string commentFreeLine = orgLine.Trim();
+				string trimmedLine = orgLine.Trim();
 
 				// Comments and blank lines are kept, but trimmed.
-				if (commentFreeLine.Equals("") || commentFreeLine.StartsWith("#"))
+				if (trimmedLine.Equals("") || trimmedLine.StartsWith("#"))
 				{
-					resultingNewConfig.Add(commentFreeLine);
+					resultingNewConfig.Add(trimmedLine);
 				}
 				else
 				{
 					string name = null;
 					string value = null;
-					string[] words = commentFreeLine.Split(new[] { '=' }, 2);
+					string[] words = trimmedLine.Split(new[] { '=' }, 2);
 					name = words[0];
 					value = words[1];
 					name = name.Trim();
-					value.Trim();
 					if (configOld.ContainsKey(name))
 					{
 						resultingNewConfig.Add(name + " = " + configOld[name]);
 					}
 					else
 					{
-						resultingNewConfig.Add(commentFreeLine);
+						resultingNewConfig.Add(trimmedLine);
 					}
 				}
 			}
