@@ -1,7 +1,5 @@
-using System.Collections.Generic;
 using System.Configuration.Install;
 using System.IO;
-using System.Linq;
 using System.ServiceProcess;
 using ERA.Core;
 
@@ -136,10 +134,10 @@ namespace ERA
 
 		private void CreateFolder(string folderName)
 		{
-			var nameFolderPath = InstallationPath() + "\\" + folderName;
-			if (!Directory.Exists(nameFolderPath))
+			var folderPath = InstallationPath() + "\\" + folderName;
+			if (!Directory.Exists(folderPath))
 			{
-				Directory.CreateDirectory(nameFolderPath);
+				Directory.CreateDirectory(folderPath);
 			}
 		}
 
