@@ -265,7 +265,6 @@ namespace ERA.Core
                 }
                 r.Close();
 
-                //continue
                 if (sqlQuery != null)
                 {
                     cm.logger.log("DEBUG", "sqlQuery: '" + sqlQuery + "'");
@@ -401,9 +400,9 @@ namespace ERA.Core
                                     {
                                         try
                                         {
-                                            using (IDbConnection connection_update = dbm.GetDatabaseConnection(cm.DB_CONNECTION_STRING))
+                                            using (IDbConnection updateConnection = dbm.GetDatabaseConnection(cm.DB_CONNECTION_STRING))
                                             {
-                                                dbm.ExecuteNonQueryWithParams(connection_update, tmpSQLUpdate, updateParameters); //we don't want to worry update result
+                                                dbm.ExecuteNonQueryWithParams(updateConnection, tmpSQLUpdate, updateParameters); //we don't want to worry update result
                                             }
                                         }
                                         catch (Exception e)
