@@ -18,9 +18,11 @@ NODE_IP_ADDRESS=127.0.0.1
 SERVER_ADDITIONAL_ERL_ARGS="-kernel inet_dist_use_interface {127,0,0,1}"
 export ERL_EPMD_ADDRESS=127.0.0.1
 CONF
-pg_lsclusters -h | grep -q online || service postgresql start
-mysqladmin ping >/dev/null 2>&1 || service mariadb start
-rabbitmqctl -q status >/dev/null 2>&1 || service rabbitmq-server start
+# A server that is down may have been killed without its stop: its lock and pid files are stale and,
+# while the old process waits to be reaped, they make the start fail, so they go first.
+pg_lsclusters -h | grep -q online || { rm -f /var/run/postgresql/.s.PGSQL.*.lock; service postgresql start; }
+mysqladmin ping >/dev/null 2>&1 || { rm -f /run/mysqld/mysqld.pid; service mariadb start; }
+rabbitmqctl -q status >/dev/null 2>&1 || { rm -f /var/run/rabbitmq/pid; service rabbitmq-server start; }
 rabbitmqctl -q await_startup
 
 mysql -e "CREATE DATABASE IF NOT EXISTS era; CREATE USER IF NOT EXISTS 'era'@'localhost' IDENTIFIED BY 'era'; GRANT ALL ON era.* TO 'era'@'localhost';"
